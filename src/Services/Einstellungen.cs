@@ -57,8 +57,5 @@ public sealed class Einstellungen
     private sealed record Daten(Einheit Einheit, Design Design);
 }
 
-public enum Design { Automatisch, Hell, Dunkel }
-
-public enum HinweisArt { Info, Warnung, Fehler }
 public sealed record Hinweis(string Titel, string Text,
                              HinweisArt Art);

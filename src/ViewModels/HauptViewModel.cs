@@ -223,7 +223,7 @@ public sealed partial class HauptViewModel : ObservableObject
         var zu = Verbindung.Zustand;
         Start.Aktualisieren(zu);
 
-        IstVerbunden = zu is VerbindungsZustand.Bereit or VerbindungsZustand.Fahrt;
+        IstVerbunden = zu is VerbindungsZustand.Verbunden or VerbindungsZustand.Wiederverbinden;
 
         // The warning cannot be closed while reconnecting; it is matched by its title, so another
         // notice shown meanwhile is left open when the connection returns.
