@@ -53,6 +53,8 @@ public sealed class DemoVerbindung : ITachoVerbindung
     {
         Setze(VerbindungsZustand.Verbindet);
         await Task.Delay(900);
+        // Der Nutzer kann inzwischen getrennt haben.
+        if (Zustand != VerbindungsZustand.Verbindet) return;
         GeraeteName = "Lichtschranken-Tacho (Demo)";
         Setze(VerbindungsZustand.Verbunden);
         AbstandGelesen?.Invoke(this, _abstandMm);

@@ -160,6 +160,8 @@ public sealed class TachoVerbindung(DispatcherQueue ui) : ITachoVerbindung
         try
         {
             await AufbauenAsync();
+            // Der Nutzer kann inzwischen getrennt haben.
+            if (_nutzerGetrennt) { Aufraeumen(); return; }
             Setze(VerbindungsZustand.Verbunden);
         }
         catch (Exception ex)

@@ -61,9 +61,10 @@ public sealed partial class MessenViewModel : ObservableObject
             if (e.PropertyName == nameof(HauptViewModel.IstVerbunden) && !haupt.IstVerbunden)
             {
                 // IstGestartet is cleared here too, so the start button reappears after a
-                // disconnect.
+                // disconnect; the redraw also drops the prompt to drive when no run was under way.
                 IstGestartet = false;
                 FahrtBeenden();
+                Anzeigen();
             }
         };
 

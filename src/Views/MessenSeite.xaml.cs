@@ -12,11 +12,15 @@ public sealed partial class MessenSeite : Page
     {
         InitializeComponent();
 
-        ViewModel.PropertyChanged += (_, e) =>
-        {
-            if (e.PropertyName == nameof(MessenViewModel.IstGestartet))
-                FokusWeitergeben();
-        };
+        // Nur solange die Seite steht; sonst hielte das ViewModel jede frühere Seite fest.
+        Loaded += (_, _) => ViewModel.PropertyChanged += StartGeaendert;
+        Unloaded += (_, _) => ViewModel.PropertyChanged -= StartGeaendert;
+    }
+
+    private void StartGeaendert(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(MessenViewModel.IstGestartet))
+            FokusWeitergeben();
     }
 
     public MessenViewModel ViewModel => App.Haupt.Messen;
