@@ -258,7 +258,7 @@ public sealed class TachoVerbindung(DispatcherQueue ui) : ITachoVerbindung
             var paket = Bytes(status.Value);
             // Status and result packets need at least 12 bytes; shorter values are dropped rather
             // than unpacked.
-            if (paket.Length >= 12)
+            if (paket.Length >= StatusPaket.Laenge)
                 StatusEmpfangen?.Invoke(this, StatusPaket.Auspacken(paket));
         }
     }
@@ -318,7 +318,7 @@ public sealed class TachoVerbindung(DispatcherQueue ui) : ITachoVerbindung
     private void StatusGeaendert(GattCharacteristic _, GattValueChangedEventArgs e)
     {
         var daten = Bytes(e.CharacteristicValue);
-        if (daten.Length < 12) return;
+        if (daten.Length < StatusPaket.Laenge) return;
         var paket = StatusPaket.Auspacken(daten);
         AufUi(() => StatusEmpfangen?.Invoke(this, paket));
     }
@@ -326,7 +326,7 @@ public sealed class TachoVerbindung(DispatcherQueue ui) : ITachoVerbindung
     private void ErgebnisGeaendert(GattCharacteristic _, GattValueChangedEventArgs e)
     {
         var daten = Bytes(e.CharacteristicValue);
-        if (daten.Length < 12) return;
+        if (daten.Length < ErgebnisPaket.Laenge) return;
         var paket = ErgebnisPaket.Auspacken(daten);
         AufUi(() => ErgebnisEmpfangen?.Invoke(this, paket));
     }
