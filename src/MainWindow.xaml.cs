@@ -87,7 +87,7 @@ public sealed partial class MainWindow : Window
 	/// <summary>Die Navigationsansichten; die Einstellungen stehen eigenständig unten im Menü.</summary>
 	private void Navigation_SelectionChanged(NavigationView sender, NavigationViewSelectionChangedEventArgs args)
 	{
-		System.Type seitenart;
+		Type seitenart;
 		if (args.IsSettingsSelected)
 		{
 			seitenart = typeof(Views.EinstellungenSeite);

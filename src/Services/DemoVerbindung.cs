@@ -154,7 +154,7 @@ public sealed class DemoVerbindung : ITachoVerbindung
                 await Task.Delay(TimeSpan.FromMilliseconds(Math.Min(100, rest)), abbruch);
                 // Capped at the planned duration so the shown running time never exceeds the final
                 // result.
-                _laufzeitUs = (uint)Math.Min((double)dauerUs, uhr.Elapsed.TotalMicroseconds);
+                _laufzeitUs = (uint)Math.Min(dauerUs, uhr.Elapsed.TotalMicroseconds);
                 // The first beam appears interrupted only for the first 60 ms of the run.
                 _strahl1 = uhr.ElapsedMilliseconds < 60;
                 SendeStatus();

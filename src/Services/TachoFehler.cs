@@ -29,7 +29,7 @@ public static class Speicherort
         {
             // Package.Current throws when the process has no package identity, so reaching the
             // return means the app runs packaged.
-            PackageId id = Package.Current.Id;
+            _ = Package.Current.Id;
             return true;
         }
         catch

@@ -444,7 +444,7 @@ public sealed class TachoVerbindung(DispatcherQueue ui) : ITachoVerbindung
         else _ui.TryEnqueue(() => aktion());
     }
 
-    private static byte[] Bytes(Windows.Storage.Streams.IBuffer puffer)
+    private static byte[] Bytes(IBuffer puffer)
     {
         var daten = new byte[puffer.Length];
         using var lesen = DataReader.FromBuffer(puffer);

@@ -93,7 +93,7 @@ public sealed partial class HauptViewModel : ObservableObject
     public static async Task<HauptViewModel> ErstellenAsync(DispatcherQueue? ui)
     {
         // Any other value, including an unset variable, falls through to the availability check.
-        var demo = (Environment.GetEnvironmentVariable("TACHO_DEMO")) switch
+        var demo = Environment.GetEnvironmentVariable("TACHO_DEMO") switch
         {
             "1" => true,
             "0" => false,
@@ -104,7 +104,7 @@ public sealed partial class HauptViewModel : ObservableObject
 
         // The sample list only replaces what is loaded; a later save still writes to the same
         // store and overwrites the saved history.
-        var verlauf = (Environment.GetEnvironmentVariable("TACHO_BEISPIEL") == "1")
+        var verlauf = Environment.GetEnvironmentVariable("TACHO_BEISPIEL") == "1"
             ? VerlaufSpeicher.Beispiele()
             : speicher.Laden();
 

@@ -40,7 +40,7 @@ public sealed partial class MessenSeite : Page
         // collapsed button cannot take focus.
         DispatcherQueue.TryEnqueue(() =>
         {
-            if (ziel.Visibility == Microsoft.UI.Xaml.Visibility.Visible)
+            if (ziel.Visibility == Visibility.Visible)
                 ziel.Focus(FocusState.Keyboard);
         });
     }
