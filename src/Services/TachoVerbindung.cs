@@ -200,9 +200,9 @@ public sealed class TachoVerbindung(DispatcherQueue ui) : ITachoVerbindung
 
         // Reads back after writing because the device may store a different value than requested;
         // callers get the stored one.
-        var tatsächlich = await AbstandLesenAsync(abstand);
-        AbstandGelesen?.Invoke(this, tatsächlich);
-        return tatsächlich;
+        var tatsaechlich = await AbstandLesenAsync(abstand);
+        AbstandGelesen?.Invoke(this, tatsaechlich);
+        return tatsaechlich;
     }
 
     public async Task BefehlSendenAsync(Befehl befehl)

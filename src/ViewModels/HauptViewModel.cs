@@ -220,14 +220,14 @@ public sealed partial class HauptViewModel : ObservableObject
 
     private void ZustandGeaendert()
     {
-        var zu = Verbindung.Zustand;
-        Start.Aktualisieren(zu);
+        var zustand = Verbindung.Zustand;
+        Start.Aktualisieren(zustand);
 
-        IstVerbunden = zu is VerbindungsZustand.Verbunden or VerbindungsZustand.Wiederverbinden;
+        IstVerbunden = zustand is VerbindungsZustand.Verbunden or VerbindungsZustand.Wiederverbinden;
 
         // The warning cannot be closed while reconnecting; it is matched by its title, so another
         // notice shown meanwhile is left open when the connection returns.
-        if (zu == VerbindungsZustand.Wiederverbinden)
+        if (zustand == VerbindungsZustand.Wiederverbinden)
         {
             Zeige(new Hinweis("Verbindung verloren", "Verbinde neu …", HinweisArt.Warnung));
             HinweisSchliessbar = false;
@@ -238,7 +238,7 @@ public sealed partial class HauptViewModel : ObservableObject
         }
 
         // Ein neuer Verbindungsversuch räumt jeden noch offenen Hinweis ab.
-        if ((zu is VerbindungsZustand.Sucht or VerbindungsZustand.Verbindet) && _offenerHinweis is not null)
+        if ((zustand is VerbindungsZustand.Sucht or VerbindungsZustand.Verbindet) && _offenerHinweis is not null)
         {
             HinweisSchliessen();
         }

@@ -41,12 +41,12 @@ public sealed partial class VerlaufViewModel : ObservableObject
         var kultur = HauptViewModel.Kultur;
         // Uses the stored metres per second of every run; the chosen unit only affects formatting,
         // not the mean or spread.
-        var gerundet = Fahrten.Select(f => f.Messung.MeterProSekunde).ToList();
+        var werte = Fahrten.Select(f => f.Messung.MeterProSekunde).ToList();
         // A null result, as for an empty list, shows a dash instead of a number.
-        Mittelwert = Statistik.Mittelwert(gerundet) is { } m ? Tempo.MitEinheit(m, einheit, kultur) : "–";
-        Streuung = Statistik.Streuung(gerundet) is { } s ? Tempo.MitEinheit(s, einheit, kultur) : "–";
-        Anzahl = gerundet.Count.ToString(kultur);
-        IstLeer = gerundet.Count == 0;
+        Mittelwert = Statistik.Mittelwert(werte) is { } m ? Tempo.MitEinheit(m, einheit, kultur) : "–";
+        Streuung = Statistik.Streuung(werte) is { } s ? Tempo.MitEinheit(s, einheit, kultur) : "–";
+        Anzahl = werte.Count.ToString(kultur);
+        IstLeer = werte.Count == 0;
         // Both flags exist so the view can bind visibility of the empty hint and the list without
         // a converter.
         HatFahrten = !IstLeer;
