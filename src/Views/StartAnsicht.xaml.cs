@@ -1,12 +1,6 @@
 using Microsoft.UI.Xaml.Controls;
 
-using System.Runtime.CompilerServices;
-
-
-
 namespace Tacho.Views;
-
-
 
 public sealed partial class StartAnsicht : UserControl
 {
@@ -14,11 +8,12 @@ public sealed partial class StartAnsicht : UserControl
     {
         InitializeComponent();
     }
-        /// <summary>
-        /// x:Bind resolves paths against this class rather than DataContext, so these properties
-        /// expose App.Haupt to the XAML.
-        /// </summary>
-        public Tacho.ViewModels.HauptViewModel Haupt
+
+    /// <summary>
+    /// x:Bind resolves paths against this class rather than DataContext, so these properties
+    /// expose App.Haupt to the XAML.
+    /// </summary>
+    public Tacho.ViewModels.HauptViewModel Haupt
     {
         get
         {
